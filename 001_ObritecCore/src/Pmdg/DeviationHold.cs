@@ -1,0 +1,13 @@
+namespace Obritec.Core.Pmdg;
+
+/// <summary>
+/// Holds the last deviation reading and when it was taken (Galdenex design §5.5).
+/// </summary>
+public sealed class DeviationHold
+{
+    /// <summary>
+    /// Null means no reading is held.
+    /// </summary>
+    private int? _held;
+    private DateTime _heldAt;
+}
