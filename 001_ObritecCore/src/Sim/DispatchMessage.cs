@@ -49,7 +49,7 @@ public readonly record struct DispatchMessage(
                 : null,
             DispatchKind.FacilityData =>
                 message.Length > DataPayloadOffset
-                    ? new DispatchMessage(type, 0, 0, 0, 0, 0, DataPayloadOffset, message.Length - DataPayloadOffset)
+                    ? new DispatchMessage(type, ReadUInt32(message, 12), 0, 0, 0, 0, DataPayloadOffset, message.Length - DataPayloadOffset)
                     : null,
             DispatchKind.FacilityDataEnd => new DispatchMessage(type, ReadUInt32(message, 12), 0, 0, 0, 0, 0, 0),
             DispatchKind.EnumerateInputEvents =>

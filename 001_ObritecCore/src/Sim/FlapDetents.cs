@@ -20,10 +20,9 @@ public static class FlapDetents
     public static int? SurfaceDetent(double trailingEdgeDeg)
     {
         // Neighbouring angles are at least 2.77° apart (16.67 to 19.44), more than twice the 1°
-        // tolerance, so at most one entry can match. For example, 17.2 matches only 16.67. The
-        // returned value is the list position i.
+        // tolerance, so at most one entry can match. For example, 17.2 matches only 16.67, detent 15.
         for (int i = 0; i < Detents.Count; i++)
-            if (Math.Abs(trailingEdgeDeg - Detents[i].Deg) <= ToleranceDeg) return i;
+            if (Math.Abs(trailingEdgeDeg - Detents[i].Deg) <= ToleranceDeg) return Detents[i].Index;
         // A value more than 1° from every entry gives null, as does NaN.
         return null;
     }
