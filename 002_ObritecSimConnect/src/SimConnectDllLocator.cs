@@ -25,9 +25,9 @@ public static class SimConnectDllLocator {
     ///   3. let the loader do its usual thing (path, app base, references, …).
     /// </summary>
     public static void Register(string? configuredPath = null) {
-        // The path is stored before the once-only check, so a later Register call still changes
-        // which path future resolutions probe.
-        _configuredPath = configuredPath;
+        // The path is stored before the once-only check, so a later Register call with a path still
+        // changes which path future resolutions probe; null, as SimConnection.Start passes, keeps it.
+        _configuredPath = configuredPath ?? _configuredPath;
         // Interlocked.Exchange lets exactly one caller install the resolver. SetDllImportResolver
         // throws if it is set twice for the same assembly.
         if (Interlocked.Exchange(ref _registered, 1) == 1) {

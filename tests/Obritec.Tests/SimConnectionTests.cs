@@ -299,10 +299,11 @@ public sealed class SimConnectionTests : IDisposable
     }
 
     [Fact]
-    public void S10_probes_the_configured_path_first()
+    public void S10_probes_the_configured_path_first_and_starting_keeps_it()
     {
         var dll = Path.Combine(AppContext.BaseDirectory, "SimConnect.dll");
         SimConnectDllLocator.Register(dll);
+        Start();
         Assert.Equal(dll, SimConnectDllLocator.ProbePath());
         SimConnectDllLocator.Register(Path.Combine(_recordings, "missing.dll"));
         Assert.Null(SimConnectDllLocator.ProbePath());
