@@ -14,7 +14,7 @@ LegsPage? legs = null;
 using var sim = new SimConnection(Path.Combine(Path.GetTempPath(), "obritec-example"),
     frame => state = frame, _ => { }, (unit, screen) => legs = unit == 0 ? LegsPageParser.Parse(screen) ?? legs : legs, _ => { });
 sim.Start();
-Wait("the connection", () => sim.Connected && state is not null);
+Wait("the connection", () => sim.Connected && state is not null && sim.AircraftTitle is not null);
 Console.WriteLine($"connected to {sim.Identity}, flying {sim.AircraftTitle}");
 Console.WriteLine($"altitude {state!.Value.AltitudeFt} ft, airspeed {state.Value.IasKt} kt");
 
