@@ -115,6 +115,9 @@ static Definition *definition(uint32_t id, int create) {
     return d;
 }
 
+/* Room for one definition's values: at most MAX datums of at most 256 bytes. */
+static unsigned char scratch[MAX * 256];
+
 static uint32_t datum_size(uint32_t type) {
     return type == TYPE_STRING256 ? 256 : type == TYPE_INITPOSITION ? 56 : 8;
 }
@@ -144,25 +147,24 @@ static void send_values(uint32_t request, const Definition *d, const unsigned ch
 
 /* Standing requests are answered again whenever one of their variables changed. */
 static void object_data_changed(void) {
-    static unsigned char payload[MAX * 256];
     for (int i = 0; i < sim.request_count; i++) {
         ObjectRequest *r = &sim.requests[i];
         Definition *d = definition(r->define, 0);
         if (!d) continue;
-        uint32_t size = values(d, payload);
-        if (r->last && r->last_size == size && memcmp(r->last, payload, size) == 0) continue;
+        uint32_t size = values(d, scratch);
+        if (r->last && r->last_size == size && memcmp(r->last, scratch, size) == 0) continue;
         free(r->last);
         r->last = malloc(size ? size : 1);
-        memcpy(r->last, payload, size);
+        memcpy(r->last, scratch, size);
         r->last_size = size;
-        send_values(r->request, d, payload, size);
+        send_values(r->request, d, scratch, size);
     }
 }
 
-static Area *area_named(const char *name) {
+static Area *area_named(const char *name, int create) {
     for (int i = 0; i < sim.area_count; i++)
         if (strcmp(sim.areas[i].name, name) == 0) return &sim.areas[i];
-    if (sim.area_count == 16) return NULL;
+    if (!create || sim.area_count == 16) return NULL;
     Area *a = &sim.areas[sim.area_count++];
     memset(a, 0, sizeof *a);
     copy_name(a->name, name, sizeof a->name);
@@ -260,7 +262,7 @@ int SimConnect_GetNextDispatch(void *h, void **ppData, uint32_t *pcbData) {
 
 int SimConnect_MapClientDataNameToID(void *h, const char *name, uint32_t clientDataId) {
     pthread_mutex_lock(&gate);
-    Area *a = live(h) ? area_named(name) : NULL;
+    Area *a = live(h) ? area_named(name, 1) : NULL;
     if (a) { a->bound = 1; a->id = clientDataId; }
     pthread_mutex_unlock(&gate);
     return a ? S_OK : E_FAIL;
@@ -334,8 +336,7 @@ int SimConnect_RequestDataOnSimObject(void *h, uint32_t requestId, uint32_t defi
     Definition *d = live(h) ? definition(defineId, 0) : NULL;
     int ok = d && sim.request_count < MAX;
     if (ok && period == PERIOD_ONCE) {
-        static unsigned char payload[MAX * 256];
-        send_values(requestId, d, payload, values(d, payload));
+        send_values(requestId, d, scratch, values(d, scratch));
     } else if (ok && period != PERIOD_NEVER) {
         sim.requests[sim.request_count++] = (ObjectRequest){ requestId, defineId, period, 0, NULL };
         object_data_changed();
@@ -515,7 +516,7 @@ void Stub_SetRunning(int running) {
 
 void Stub_WriteArea(const char *name, const void *data, uint32_t size) {
     pthread_mutex_lock(&gate);
-    Area *a = size <= AREA_BYTES ? area_named(name) : NULL;
+    Area *a = size <= AREA_BYTES ? area_named(name, 1) : NULL;
     if (a) {
         memcpy(a->data, data, size);
         if (size > a->size) a->size = size;
@@ -526,7 +527,7 @@ void Stub_WriteArea(const char *name, const void *data, uint32_t size) {
 
 uint32_t Stub_ReadArea(const char *name, void *out, uint32_t size) {
     pthread_mutex_lock(&gate);
-    Area *a = area_named(name);
+    Area *a = area_named(name, 0);
     uint32_t n = a ? (size < a->size ? size : a->size) : 0;
     if (n) memcpy(out, a->data, n);
     pthread_mutex_unlock(&gate);

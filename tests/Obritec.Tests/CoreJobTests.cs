@@ -233,14 +233,14 @@ public class CoreJobTests
     [Fact]
     public void C16_decodes_the_aircraft_state_sample()
     {
-        var frame = AircraftStateDecoder.Decode(Samples.Of(AircraftSimVars.Set,
+        var frame = AircraftStateDecoder.Decode(Inputs.Sample(AircraftSimVars.Set,
             ("INDICATED ALTITUDE", 12000), ("SIM ON GROUND", 1), ("PLANE LATITUDE", 47.5), ("NAV HAS NAV:1", 0),
             ("GENERAL ENG THROTTLE LEVER POSITION:2", 85)));
         Assert.Equal((12000, true, 47.5, false, 85), (frame.AltitudeFt, frame.OnGround, frame.LatitudeDeg, frame.NavTuned, frame.ThrustLeverRightPct));
     }
 
     internal static Boeing737Frame Boeing(params (string Name, double Value)[] values) =>
-        Boeing737Decoder.Decode(Samples.Of(Boeing737SimVars.Set, values));
+        Boeing737Decoder.Decode(Inputs.Sample(Boeing737SimVars.Set, values));
 
     [Fact]
     public void C17_turns_a_737_sample_into_panel_state()

@@ -26,6 +26,10 @@ internal static class Inputs
 
     public static byte[] Doubles(params double[] values) => values.SelectMany(BitConverter.GetBytes).ToArray();
 
+    /// <summary>A sample in the order of a simulator variable set, the named variables set and the rest zero.</summary>
+    public static byte[] Sample(IReadOnlyList<(string Name, string Unit)> set, params (string Name, double Value)[] values) =>
+        Doubles(set.Select(v => values.FirstOrDefault(s => s.Name == v.Name).Value).ToArray());
+
     /// <summary>A 1000 by 1000 panel with mode words drawn where the strip reads them, at the row's own height.</summary>
     public static Raster Panel(bool armed, params (string Word, int Column)[] words)
     {
@@ -49,11 +53,4 @@ internal static class Inputs
         }
         return panel;
     }
-}
-
-internal static class Samples
-{
-    /// <summary>A sample in the order of a simulator variable set, the named variables set and the rest zero.</summary>
-    public static byte[] Of(IReadOnlyList<(string Name, string Unit)> set, params (string Name, double Value)[] values) =>
-        Inputs.Doubles(set.Select(v => values.FirstOrDefault(s => s.Name == v.Name).Value).ToArray());
 }

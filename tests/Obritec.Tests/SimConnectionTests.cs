@@ -217,13 +217,7 @@ public sealed class SimConnectionTests : IDisposable
     [Fact]
     public void S7_reads_an_airports_facility_records_into_its_approaches()
     {
-        var approach = new byte[24];
-        BitConverter.GetBytes(4).CopyTo(approach, 0);
-        BitConverter.GetBytes((int)'Z').CopyTo(approach, 4);
-        BitConverter.GetBytes(16).CopyTo(approach, 8);
-        BitConverter.GetBytes(2).CopyTo(approach, 12);
-        "CF16R\0\0\0"u8.ToArray().CopyTo(approach, 16);
-        SimulatorDriver.AddFacility("KSEA", 5, 1, 100, approach);
+        SimulatorDriver.AddFacility("KSEA", 5, 1, 100, CoreJobTests.ApproachPayload(4, 'Z', 16, 2, "CF16R"));
         SimulatorDriver.AddFacility("KSEA", 6, 100, 101, "ALKIA   "u8.ToArray());
         SimulatorDriver.AddFacility("KPDX", 6, 100, 102, "OTHER   "u8.ToArray());
         var sim = Start();
