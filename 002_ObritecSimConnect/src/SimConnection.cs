@@ -71,6 +71,7 @@ public sealed class SimConnection : IDisposable
     private readonly List<(uint Type, uint ParentId, uint UniqueId, byte[] Data)> _facility = [];
     private bool _facilityDone;
     private readonly HashSet<uint> _facilityDefined = [];
+    private readonly ConcurrentQueue<(string Icao, uint DefineId, IReadOnlyList<string> Definition)> _facilityRequests = new();
 
     private uint _pauseEvent;
     private uint _simEvent;
@@ -84,6 +85,7 @@ public sealed class SimConnection : IDisposable
     private uint _controlsDefinition;
     private Native.FlightControls? _controls;
     private int _refreshCdus;
+    private int _maskAxes;
     private uint _controlArea;
     private uint _controlDefinition;
     private int _pauseFramesThisFrame;
@@ -257,7 +259,16 @@ public sealed class SimConnection : IDisposable
         }
     }
 
+    // The masking itself runs on the simconnect thread, which owns the handle and _maskedAxes.
     public void MaskFlightAxes()
+    {
+        if (Connected)
+        {
+            Interlocked.Exchange(ref _maskAxes, 1);
+        }
+    }
+
+    private void MaskAxes()
     {
         string[] events = [
             "AXIS_ELEVATOR_SET", "ELEVATOR_SET",
@@ -471,6 +482,10 @@ public sealed class SimConnection : IDisposable
             if (Interlocked.Exchange(ref _refreshCdus, 0) == 1)
             {
                 RequestCduScreens();
+            }
+            if (Interlocked.Exchange(ref _maskAxes, 0) == 1)
+            {
+                MaskAxes();
             }
             SendQueued();
             // The loop sleeps only when nothing arrived, so a busy sim is drained without pauses.
@@ -827,6 +842,21 @@ public sealed class SimConnection : IDisposable
                 _handle, hash, sizeof(double), ref value));
         }
 
+        while (_facilityRequests.TryDequeue(out var ask))
+        {
+            // A definition id is set up once per connection. Fields passed with an id that was already
+            // defined are ignored.
+            if (_facilityDefined.Add(ask.DefineId))
+            {
+                foreach (var field in ask.Definition)
+                {
+                    Call("facility " + field, Native.SimConnect_AddToFacilityDefinition(_handle, ask.DefineId, field));
+                }
+            }
+            Call("request facility",
+                Native.SimConnect_RequestFacilityData(_handle, ask.DefineId, FacilityRequestId, ask.Icao, ""));
+        }
+
         while (_simEvents.TryDequeue(out var simEvent))
         {
             // Each name is mapped once per connection. A name the sim refuses is not cached, so it
@@ -1068,17 +1098,12 @@ public sealed class SimConnection : IDisposable
             _facility.Clear();
             _facilityDone = false;
         }
-        // A definition id is set up once per connection. Fields passed with an id that was already
-        // defined are ignored.
-        if (_facilityDefined.Add(defineId))
+        // The definition and the request are made by SendQueued on the simconnect thread, which owns
+        // the handle.
+        if (CanSend($"facility {icao}"))
         {
-            foreach (var field in definition)
-            {
-                Call("facility " + field, Native.SimConnect_AddToFacilityDefinition(_handle, defineId, field));
-            }
+            _facilityRequests.Enqueue((icao, defineId, definition));
         }
-        Call("request facility",
-            Native.SimConnect_RequestFacilityData(_handle, defineId, FacilityRequestId, icao, ""));
 
         var deadline = DateTime.UtcNow + wait;
         // The wait polls every 50 ms. If time runs out before the end message, whatever pages
@@ -1153,6 +1178,7 @@ public sealed class SimConnection : IDisposable
         // aimed at the state before the drop.
         _outbound.Clear();
         _simEvents.Clear();
+        _facilityRequests.Clear();
         _inputEventsOut.Clear();
         _inputEvents.Clear();
         _teleports.Clear();
@@ -1162,6 +1188,11 @@ public sealed class SimConnection : IDisposable
 
     public void Dispose()
     {
+        // A second call finds the token cancelled and does nothing.
+        if (_stopping.IsCancellationRequested)
+        {
+            return;
+        }
         // Cancelling wakes the thread from any wait. Run then disconnects on its way out, and the
         // join gives it two seconds to do so.
         _stopping.Cancel();

@@ -43,7 +43,8 @@ static struct {
     uintptr_t handle, sessions;
     Message *head, *tail, *handed;
     int variable_count, definition_count, request_count, area_count, client_definition_count,
-        client_request_count, mapped_count, subscription_count, input_count, facility_count, transmitted_count;
+        client_request_count, mapped_count, subscription_count, input_count, facility_count, transmitted_count,
+        facility_definition_count;
     Variable variables[4 * MAX];
     Definition definitions[MAX];
     ObjectRequest requests[MAX];
@@ -54,6 +55,7 @@ static struct {
     Subscription subscriptions[MAX];
     InputEvent inputs[MAX];
     Facility facilities[MAX];
+    uint32_t facility_definitions[MAX];
     Transmitted transmitted[4 * MAX];
 } sim = { .app = "Stand-in Simulator", .major = 12, .minor = 1 };
 
@@ -89,7 +91,7 @@ static void end_session(void) {
     for (int i = 0; i < sim.request_count; i++) free(sim.requests[i].last);
     sim.handle = 0;
     sim.definition_count = sim.request_count = sim.client_definition_count = sim.client_request_count = 0;
-    sim.mapped_count = sim.subscription_count = 0;
+    sim.mapped_count = sim.subscription_count = sim.facility_definition_count = 0;
     for (int i = 0; i < sim.area_count; i++) sim.areas[i].bound = 0;
 }
 
@@ -387,19 +389,27 @@ int SimConnect_SubscribeToSystemEvent(void *h, uint32_t clientEventId, const cha
     return ok ? S_OK : E_FAIL;
 }
 
+static int facility_defined(uint32_t defineId) {
+    for (int i = 0; i < sim.facility_definition_count; i++)
+        if (sim.facility_definitions[i] == defineId) return 1;
+    return 0;
+}
+
 int SimConnect_AddToFacilityDefinition(void *h, uint32_t defineId, const char *fieldName) {
-    (void)defineId; (void)fieldName;
+    (void)fieldName;
     pthread_mutex_lock(&gate);
-    int ok = live(h);
+    int ok = live(h) && (facility_defined(defineId) || sim.facility_definition_count < MAX);
+    if (ok && !facility_defined(defineId)) sim.facility_definitions[sim.facility_definition_count++] = defineId;
     pthread_mutex_unlock(&gate);
     return ok ? S_OK : E_FAIL;
 }
 
+/* Only a definition made on this session's handle can be asked for. */
 int SimConnect_RequestFacilityData(void *h, uint32_t defineId, uint32_t requestId, const char *icao,
                                    const char *region) {
-    (void)defineId; (void)region;
+    (void)region;
     pthread_mutex_lock(&gate);
-    int ok = live(h) && icao;
+    int ok = live(h) && icao && facility_defined(defineId);
     for (int i = 0; ok && i < sim.facility_count; i++) {
         Facility *f = &sim.facilities[i];
         if (strcmp(f->icao, icao) != 0) continue;

@@ -104,6 +104,7 @@ public sealed class SimConnectionTests : IDisposable
 
         Stop();
         Assert.False(sim.Connected);
+        sim.Dispose();
     }
 
     [Fact]
@@ -208,7 +209,7 @@ public sealed class SimConnectionTests : IDisposable
         WaitFor(() => _states.Any(s => (s.ElevatorInput, s.AileronInput, s.RudderInput) == (0.25, 0, -0.5)));
 
         sim.MaskFlightAxes();
-        Assert.True(SimulatorDriver.MoveAxis("AXIS_ELEVATOR_SET", -5000));
+        WaitFor(() => SimulatorDriver.MoveAxis("AXIS_ELEVATOR_SET", -5000));
         Assert.True(SimulatorDriver.MoveAxis("AXIS_ELEVATOR_SET", 1200));
         WaitFor(() => sim.AxisTraffic().GetValueOrDefault("AXIS_ELEVATOR_SET") == (2, 1200));
         Assert.False(sim.AxisTraffic().ContainsKey("AXIS_RUDDER_SET"));
@@ -220,7 +221,13 @@ public sealed class SimConnectionTests : IDisposable
         SimulatorDriver.AddFacility("KSEA", 5, 1, 100, CoreJobTests.ApproachPayload(4, 'Z', 16, 2, "CF16R"));
         SimulatorDriver.AddFacility("KSEA", 6, 100, 101, "ALKIA   "u8.ToArray());
         SimulatorDriver.AddFacility("KPDX", 6, 100, 102, "OTHER   "u8.ToArray());
-        var sim = Start();
+        // Asked before the first connection, the request is dropped and the definition is made once connected.
+        SimulatorDriver.SetRunning(false);
+        var sim = Start(waitForConnection: false);
+        WaitFor(() => sim.SimulatorAbsent);
+        Assert.Empty(sim.Facility("KSEA", 50, ["OPEN AIRPORT", "OPEN APPROACH"], TimeSpan.FromMilliseconds(100)));
+        SimulatorDriver.SetRunning(true);
+        WaitFor(() => sim.Connected && sim.AircraftTitle is not null, 8);
 
         var reply = sim.Facility("KSEA", 50, ["OPEN AIRPORT", "OPEN APPROACH"], TimeSpan.FromSeconds(3));
         var catalog = ApproachCatalog.Decode("KSEA", reply.Select(r => new FacilityRecord(r.Type, r.ParentId, r.UniqueId, r.Data)));
