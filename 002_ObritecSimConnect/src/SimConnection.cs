@@ -27,13 +27,13 @@ public sealed class SimConnection : IDisposable
     // PMDG flap events by detent.
     private static readonly Dictionary<int, uint> FlapEvents = new()
     {
-        [0] = 74703,
-        [1] = 74704,
-        [5] = 74705,
-        [15] = 74706,
-        [20] = 74707,
-        [25] = 74708,
-        [30] = 74709,
+        [0] = PmdgSdkConstants.EVT_CONTROL_STAND_FLAPS_LEVER_0,
+        [1] = PmdgSdkConstants.EVT_CONTROL_STAND_FLAPS_LEVER_1,
+        [5] = PmdgSdkConstants.EVT_CONTROL_STAND_FLAPS_LEVER_5,
+        [15] = PmdgSdkConstants.EVT_CONTROL_STAND_FLAPS_LEVER_15,
+        [20] = PmdgSdkConstants.EVT_CONTROL_STAND_FLAPS_LEVER_20,
+        [25] = PmdgSdkConstants.EVT_CONTROL_STAND_FLAPS_LEVER_25,
+        [30] = PmdgSdkConstants.EVT_CONTROL_STAND_FLAPS_LEVER_30,
     };
 
     // The identity last reported, so the same one is said once.
@@ -207,7 +207,7 @@ public sealed class SimConnection : IDisposable
             return false;
         }
         // The parameter is the same left-click value that the button comment below describes.
-        _outbound.Enqueue((eventId, 0x20000000u));
+        _outbound.Enqueue((eventId, PmdgSdkConstants.MOUSE_FLAG_LEFTSINGLE));
         return true;
     }
 
@@ -216,7 +216,7 @@ public sealed class SimConnection : IDisposable
     {
         if (CanSend($"cdu {unit} key {key}"))
         {
-            _outbound.Enqueue((PmdgSdkConstants.CduKeyEvent(unit, key), 0x20000000u));
+            _outbound.Enqueue((PmdgSdkConstants.CduKeyEvent(unit, key), PmdgSdkConstants.MOUSE_FLAG_LEFTSINGLE));
         }
     }
 
@@ -224,7 +224,7 @@ public sealed class SimConnection : IDisposable
     {
         if (CanSend($"mcp altitude {feet}"))
         {
-            _outbound.Enqueue((84137u, (uint)feet));
+            _outbound.Enqueue((PmdgSdkConstants.EVT_MCP_ALT_SET, (uint)feet));
         }
     }
 
@@ -232,7 +232,7 @@ public sealed class SimConnection : IDisposable
     {
         if (CanSend($"mcp speed {knots}"))
         {
-            _outbound.Enqueue((84134u, (uint)knots));
+            _outbound.Enqueue((PmdgSdkConstants.EVT_MCP_IAS_SET, (uint)knots));
         }
     }
 
@@ -241,7 +241,7 @@ public sealed class SimConnection : IDisposable
     {
         if (CanSend("mcp speed window"))
         {
-            _outbound.Enqueue((71732u, 0x20000000u));
+            _outbound.Enqueue((PmdgSdkConstants.EVT_MCP_SPEED_PUSH_SWITCH, PmdgSdkConstants.MOUSE_FLAG_LEFTSINGLE));
         }
     }
 
@@ -295,8 +295,8 @@ public sealed class SimConnection : IDisposable
                 _maskedAxes[id] = name;
             }
         }
-        // 10000000 is the highest priority a group can have and still mask.
-        Call("axis group priority", Native.SimConnect_SetNotificationGroupPriority(_handle, 7000, 10_000_000));
+        // The highest priority a group can have and still mask.
+        Call("axis group priority", Native.SimConnect_SetNotificationGroupPriority(_handle, 7000, Native.GroupPriorityHighestMaskable));
         _recorder.Note($"masking {_maskedAxes.Count} flight-control events");
     }
 
@@ -327,7 +327,7 @@ public sealed class SimConnection : IDisposable
     {
         if (CanSend($"mcp heading {degrees}"))
         {
-            _outbound.Enqueue((84136u, (uint)degrees));
+            _outbound.Enqueue((PmdgSdkConstants.EVT_MCP_HDGTRK_SET, (uint)degrees));
         }
     }
 
@@ -337,7 +337,7 @@ public sealed class SimConnection : IDisposable
         {
             // The offset keeps a negative rate inside the unsigned parameter. For example, -1500
             // fpm is sent as 8500, and +2000 as 12000.
-            _outbound.Enqueue((84138u, (uint)(fpm + 10000)));
+            _outbound.Enqueue((PmdgSdkConstants.EVT_MCP_VS_SET, (uint)(fpm + 10000)));
         }
     }
 
@@ -348,24 +348,24 @@ public sealed class SimConnection : IDisposable
     {
         var id = name switch
         {
-            "ap" => 69835u,
-            "at" => 69836u,
-            "lnav" => 69843u,
-            "vnav" => 69844u,
-            "flch" => 69845u,
-            "hdgHold" => 69851u,
-            "altHold" => 69858u,
-            "vs" => 69855u,
-            "loc" => 69859u,
-            "app" => 69860u,
-            "headingWindow" => 69850u,
-            "altitudeWindow" => 71883u,
-            "disengage" => 69846u,
+            "ap" => PmdgSdkConstants.EVT_MCP_AP_L_SWITCH,
+            "at" => PmdgSdkConstants.EVT_MCP_AT_ARM_SWITCH_L,
+            "lnav" => PmdgSdkConstants.EVT_MCP_LNAV_SWITCH,
+            "vnav" => PmdgSdkConstants.EVT_MCP_VNAV_SWITCH,
+            "flch" => PmdgSdkConstants.EVT_MCP_LVL_CHG_SWITCH,
+            "hdgHold" => PmdgSdkConstants.EVT_MCP_HDG_HOLD_SWITCH,
+            "altHold" => PmdgSdkConstants.EVT_MCP_ALT_HOLD_SWITCH,
+            "vs" => PmdgSdkConstants.EVT_MCP_VS_SWITCH,
+            "loc" => PmdgSdkConstants.EVT_MCP_LOC_SWITCH,
+            "app" => PmdgSdkConstants.EVT_MCP_APP_SWITCH,
+            "headingWindow" => PmdgSdkConstants.EVT_MCP_HEADING_PUSH_SWITCH,
+            "altitudeWindow" => PmdgSdkConstants.EVT_MCP_ALTITUDE_PUSH_SWITCH,
+            "disengage" => PmdgSdkConstants.EVT_MCP_DISENGAGE_BAR,
             _ => 0u,
         };
         if (id != 0 && CanSend($"mcp {name}"))
         {
-            _outbound.Enqueue((id, 0x20000000u));
+            _outbound.Enqueue((id, PmdgSdkConstants.MOUSE_FLAG_LEFTSINGLE));
         }
     }
 
@@ -373,7 +373,7 @@ public sealed class SimConnection : IDisposable
     {
         if (CanSend("baro std"))
         {
-            _outbound.Enqueue((69824u, 0x20000000u));
+            _outbound.Enqueue((PmdgSdkConstants.EVT_EFIS_CPT_BARO_STD, PmdgSdkConstants.MOUSE_FLAG_LEFTSINGLE));
         }
     }
 
@@ -381,15 +381,15 @@ public sealed class SimConnection : IDisposable
     {
         var id = detent switch
         {
-            "down" => 74613u,
-            "arm" => 74614u,
-            "50" => 74616u,
-            "flight" => 74615u,
+            "down" => PmdgSdkConstants.EVT_CONTROL_STAND_SPEED_BRAKE_LEVER_DOWN,
+            "arm" => PmdgSdkConstants.EVT_CONTROL_STAND_SPEED_BRAKE_LEVER_ARM,
+            "50" => PmdgSdkConstants.EVT_CONTROL_STAND_SPEED_BRAKE_LEVER_50,
+            "flight" => PmdgSdkConstants.EVT_CONTROL_STAND_SPEED_BRAKE_LEVER_UP,
             _ => 0u,
         };
         if (id != 0 && CanSend($"speedbrake {detent}"))
         {
-            _outbound.Enqueue((id, 0x20000000u));
+            _outbound.Enqueue((id, PmdgSdkConstants.MOUSE_FLAG_LEFTSINGLE));
         }
     }
 
@@ -397,9 +397,9 @@ public sealed class SimConnection : IDisposable
     {
         if (CanSend(down ? "gear down" : "gear up"))
         {
-            _outbound.Enqueue((69927u, down
-                ? 0x20000000u
-                : 0x80000000u));
+            _outbound.Enqueue((PmdgSdkConstants.EVT_GEAR_LEVER, down
+                ? PmdgSdkConstants.MOUSE_FLAG_LEFTSINGLE
+                : PmdgSdkConstants.MOUSE_FLAG_RIGHTSINGLE));
         }
     }
 
@@ -449,7 +449,7 @@ public sealed class SimConnection : IDisposable
             {
                 Latitude = lat, Longitude = lon, Altitude = altFt,
                 Pitch = 0, Bank = 0, Heading = headingDeg,
-                VelocityX = 0, VelocityY = 0, VelocityZ = (speedKt ?? 0) * 1.68781,
+                VelocityX = 0, VelocityY = 0, VelocityZ = (speedKt ?? 0) * Native.FeetPerSecondPerKnot,
             });
             return;
         }
@@ -462,7 +462,7 @@ public sealed class SimConnection : IDisposable
             Bank = 0,
             Heading = headingDeg,
             OnGround = 0,
-            Airspeed = (uint)(speedKt is null ? -2 : (int)Math.Round(speedKt.Value)),
+            Airspeed = speedKt is null ? Native.AirspeedKeep : (uint)(int)Math.Round(speedKt.Value),
         });
     }
 
@@ -515,7 +515,7 @@ public sealed class SimConnection : IDisposable
         try
         {
             result = Native.SimConnect_Open(
-                out handle, ClientName, nint.Zero, 0, nint.Zero, uint.MaxValue);
+                out handle, ClientName, nint.Zero, 0, nint.Zero, Native.OpenConfigIndexLocal);
         }
         catch (Exception e) when (e is DllNotFoundException or BadImageFormatException or EntryPointNotFoundException)
         {
@@ -523,11 +523,11 @@ public sealed class SimConnection : IDisposable
             Absent();
             return false;
         }
-        if (result != 0)
+        if (result != Native.S_OK)
         {
             // This result is treated like a missing library: the sim is reported absent, not
             // refused.
-            if (result == unchecked((int)0x80004005))
+            if (result == Native.E_FAIL)
             {
                 Absent();
             }
@@ -592,7 +592,7 @@ public sealed class SimConnection : IDisposable
 
     private bool Call(string what, int result)
     {
-        if (result != 0)
+        if (result != Native.S_OK)
         {
             _recorder.Note($"{what} refused, 0x{result:X8}");
             return false;
@@ -600,8 +600,6 @@ public sealed class SimConnection : IDisposable
         return true;
     }
 
-    // Data type 4 is FLOAT64, 9 STRING256 and 12 INITPOSITION. Period 3 is every sim
-    // frame for object data and on-set for client data; period 1 is once.
     private bool Register()
     {
         // Each result is ANDed into ok, not returned on first failure, so every refused call is
@@ -611,41 +609,42 @@ public sealed class SimConnection : IDisposable
         foreach (var (name, unit) in AircraftSimVars.Set)
         {
             ok &= Call(name, Native.SimConnect_AddToDataDefinition(
-                _handle, group, name, unit, 4, 0.0f, uint.MaxValue));
+                _handle, group, name, unit, Native.DataTypeFloat64, 0.0f, Native.SimConnectUnused));
         }
         _aircraftRequest = NextId();
         ok &= Call("request aircraft state",
             Native.SimConnect_RequestDataOnSimObject(
-                _handle, _aircraftRequest, group, 0, 3, 0, 0, 0, 0));
+                _handle, _aircraftRequest, group, Native.ObjectIdUser, Native.PeriodSimFrame, 0, 0, 0, 0));
 
         _boeing737Definition = NextId();
         foreach (var (name, unit) in Boeing737SimVars.Set)
         {
             ok &= Call(name, Native.SimConnect_AddToDataDefinition(
-                _handle, _boeing737Definition, name, unit, 4, 0.0f, uint.MaxValue));
+                _handle, _boeing737Definition, name, unit, Native.DataTypeFloat64, 0.0f, Native.SimConnectUnused));
         }
         _boeing737Request = NextId();
         _boeing737OnceRequest = NextId();
         ok &= Call("request 737 state",
             Native.SimConnect_RequestDataOnSimObject(
-                _handle, _boeing737Request, _boeing737Definition, 0, 3, 1, 0, 0, 0));
+                _handle, _boeing737Request, _boeing737Definition, Native.ObjectIdUser, Native.PeriodSimFrame,
+                Native.DataRequestFlagChanged, 0, 0, 0));
 
         var clientAreaId = NextId();
         var receiveDefinition = NextId();
         _pmdgRequest = NextId();
 
         ok &= Call("PMDG_777X_Data",
-            Native.SimConnect_MapClientDataNameToID(_handle, "PMDG_777X_Data", clientAreaId));
+            Native.SimConnect_MapClientDataNameToID(_handle, PmdgSdkConstants.DataAreaName, clientAreaId));
         ok &= Call("define broadcast block",
             Native.SimConnect_AddToClientDataDefinition(_handle, receiveDefinition,
-                0, 684, 0.0f, uint.MaxValue));
+                0, PmdgSdkConstants.DataStructSize, 0.0f, Native.SimConnectUnused));
         ok &= Call("request broadcast",
             Native.SimConnect_RequestClientData(_handle, clientAreaId, _pmdgRequest, receiveDefinition,
-                3, 1, 0, 0, 0));
+                Native.ClientDataPeriodOnSet, Native.ClientDataRequestFlagChanged, 0, 0, 0));
 
         _positionDefinition = NextId();
         ok &= Call("define position", Native.SimConnect_AddToDataDefinition(_handle, _positionDefinition,
-            "Initial Position", null, 12, 0.0f, uint.MaxValue));
+            "Initial Position", null, Native.DataTypeInitPosition, 0.0f, Native.SimConnectUnused));
 
         _planePositionDefinition = NextId();
         foreach (var (name, unit) in new (string, string)[]
@@ -658,14 +657,14 @@ public sealed class SimConnection : IDisposable
         })
         {
             ok &= Call("define " + name, Native.SimConnect_AddToDataDefinition(_handle,
-                _planePositionDefinition, name, unit, 4, 0.0f, uint.MaxValue));
+                _planePositionDefinition, name, unit, Native.DataTypeFloat64, 0.0f, Native.SimConnectUnused));
         }
 
         _controlsDefinition = NextId();
         foreach (var slot in new[] { "ELEVATOR POSITION", "AILERON POSITION", "RUDDER POSITION" })
         {
             ok &= Call("define " + slot, Native.SimConnect_AddToDataDefinition(_handle, _controlsDefinition,
-                slot, "position", 4, 0.0f, uint.MaxValue));
+                slot, "position", Native.DataTypeFloat64, 0.0f, Native.SimConnectUnused));
         }
 
         _pauseEvent = NextId();
@@ -682,20 +681,20 @@ public sealed class SimConnection : IDisposable
         // Motion and title are not folded into ok. If either is missing, the rest of the
         // connection still stands.
         if (Call("define motion", Native.SimConnect_AddToDataDefinition(_handle, motionGroup,
-            "MOTION SIMULATION", "Bool", 4, 0.0f, uint.MaxValue)))
+            "MOTION SIMULATION", "Bool", Native.DataTypeFloat64, 0.0f, Native.SimConnectUnused)))
         {
             Call("request motion", Native.SimConnect_RequestDataOnSimObject(_handle, _motionRequest,
-                motionGroup, 0, 3, 1, 0, 0, 0));
+                motionGroup, Native.ObjectIdUser, Native.PeriodSimFrame, Native.DataRequestFlagChanged, 0, 0, 0));
         }
 
         _inputEventsRequest = NextId();
         var titleGroup = NextId();
         _titleRequest = NextId();
         if (Call("define title", Native.SimConnect_AddToDataDefinition(_handle, titleGroup,
-            "TITLE", null, 9, 0.0f, uint.MaxValue)))
+            "TITLE", null, Native.DataTypeString256, 0.0f, Native.SimConnectUnused)))
         {
             Call("request title", Native.SimConnect_RequestDataOnSimObject(_handle, _titleRequest,
-                titleGroup, 0, 3, 1, 0, 0, 0));
+                titleGroup, Native.ObjectIdUser, Native.PeriodSimFrame, Native.DataRequestFlagChanged, 0, 0, 0));
         }
 
         // The index of each area is the CDU unit number. CduUnitFor maps a request id back to it
@@ -712,11 +711,11 @@ public sealed class SimConnection : IDisposable
             ok &= Call(name, Native.SimConnect_MapClientDataNameToID(_handle, name, clientId));
             ok &= Call("define " + name,
                 Native.SimConnect_AddToClientDataDefinition(_handle, _cduDefinitions[area],
-                    0, 1009, 0.0f, uint.MaxValue));
+                    0, PmdgSdkConstants.CduScreenStructSize, 0.0f, Native.SimConnectUnused));
             ok &= Call("request " + name,
                 Native.SimConnect_RequestClientData(_handle, clientId, _cduRequests[area],
                     _cduDefinitions[area],
-                    3, 1, 0, 0, 0));
+                    Native.ClientDataPeriodOnSet, Native.ClientDataRequestFlagChanged, 0, 0, 0));
         }
 
         // The screens are also read once straight away, so each unit has an image
@@ -726,10 +725,10 @@ public sealed class SimConnection : IDisposable
         _controlArea = NextId();
         _controlDefinition = NextId();
         ok &= Call("PMDG_777X_Control",
-            Native.SimConnect_MapClientDataNameToID(_handle, "PMDG_777X_Control", _controlArea));
+            Native.SimConnect_MapClientDataNameToID(_handle, PmdgSdkConstants.ControlAreaName, _controlArea));
         ok &= Call("define control block",
             Native.SimConnect_AddToClientDataDefinition(_handle, _controlDefinition,
-                0, 8, 0.0f, uint.MaxValue));
+                0, PmdgSdkConstants.ControlStructSize, 0.0f, Native.SimConnectUnused));
         return ok;
     }
 
@@ -740,7 +739,7 @@ public sealed class SimConnection : IDisposable
             Call("read " + PmdgSdkConstants.CduAreaNames[area],
                 Native.SimConnect_RequestClientData(_handle, _cduAreas[area],
                     _cduOnceRequests[area], _cduDefinitions[area],
-                    1, 0, 0, 0, 0));
+                    Native.ClientDataPeriodOnce, 0, 0, 0, 0));
         }
     }
 
@@ -758,7 +757,7 @@ public sealed class SimConnection : IDisposable
         {
             // The layout is 4 bytes of event id and then 4 of parameter, little-endian here. It
             // fills the 8-byte control block defined in Register.
-            var buffer = new byte[8];
+            var buffer = new byte[PmdgSdkConstants.ControlStructSize];
             BitConverter.TryWriteBytes(buffer.AsSpan(0, 4), command.EventId);
             BitConverter.TryWriteBytes(buffer.AsSpan(4, 4), command.Parameter);
 
@@ -782,7 +781,7 @@ public sealed class SimConnection : IDisposable
             _recorder.Note($"teleport {pose.Latitude:F5} {pose.Longitude:F5} {pose.Altitude:F0}ft " +
                            $"hdg {pose.Heading:F0} spd {pose.Airspeed}");
             Call("teleport", Native.SimConnect_SetDataOnSimObject(_handle, _positionDefinition,
-                0, 0, 0, (uint)Marshal.SizeOf<InitPosition>(), ref pose));
+                Native.ObjectIdUser, 0, 0, (uint)Marshal.SizeOf<InitPosition>(), ref pose));
             TeleportsSent++;
         }
 
@@ -792,7 +791,7 @@ public sealed class SimConnection : IDisposable
             _recorder.Note($"move {move.Latitude:F5} {move.Longitude:F5} {move.Altitude:F0}ft " +
                            $"hdg {move.Heading:F0} vz {move.VelocityZ:F0}ft/s by variables");
             Call("move", Native.SimConnect_SetPlanePosition(_handle, _planePositionDefinition,
-                0, 0, 0, (uint)Marshal.SizeOf<Native.PlanePosition>(), ref move));
+                Native.ObjectIdUser, 0, 0, (uint)Marshal.SizeOf<Native.PlanePosition>(), ref move));
             TeleportsSent++;
         }
 
@@ -801,14 +800,14 @@ public sealed class SimConnection : IDisposable
         if (_controls is { } controls)
         {
             Call("controls", Native.SimConnect_SetControlsOnSimObject(_handle, _controlsDefinition,
-                0, 0, 0, (uint)Marshal.SizeOf<Native.FlightControls>(), ref controls));
+                Native.ObjectIdUser, 0, 0, (uint)Marshal.SizeOf<Native.FlightControls>(), ref controls));
         }
 
         if (Interlocked.Exchange(ref _refreshBoeing737, 0) == 1)
         {
             Call("read 737 state",
                 Native.SimConnect_RequestDataOnSimObject(_handle, _boeing737OnceRequest,
-                    _boeing737Definition, 0, 1, 0, 0, 0, 0));
+                    _boeing737Definition, Native.ObjectIdUser, Native.PeriodOnce, 0, 0, 0, 0));
         }
 
         // The list is cleared before it is asked for again, so names from the previous aircraft
@@ -874,11 +873,11 @@ public sealed class SimConnection : IDisposable
                 _mappedSimEvents[simEvent.Name] = mapped;
             }
             _recorder.Note($"sim event {simEvent.Name} {simEvent.Data}");
-            // Priority 1 is the highest; flag 16 says the group id is a priority.
+            // The group id is taken as a priority, the highest.
             Call("transmit " + simEvent.Name,
-                Native.SimConnect_TransmitClientEvent(_handle, 0, mapped, simEvent.Data,
-                    1,
-                    16));
+                Native.SimConnect_TransmitClientEvent(_handle, Native.ObjectIdUser, mapped, simEvent.Data,
+                    Native.GroupPriorityHighest,
+                    Native.EventFlagGroupIdIsPriority));
         }
     }
 
@@ -891,8 +890,8 @@ public sealed class SimConnection : IDisposable
         {
             // A failed call, a null pointer or anything shorter than a 12-byte header ends this
             // pass. The dispatch kind is read from offset 8 of that header.
-            if (Native.SimConnect_GetNextDispatch(_handle, out var data, out var size) != 0
-                || data == nint.Zero || size < 12)
+            if (Native.SimConnect_GetNextDispatch(_handle, out var data, out var size) != Native.S_OK
+                || data == nint.Zero || size < DispatchMessage.MinimumSize)
             {
                 break;
             }
@@ -993,12 +992,12 @@ public sealed class SimConnection : IDisposable
                 }
                 break;
             case DispatchKind.SimObjectData when message.RequestId == _motionRequest:
-                var payload = bytes.AsSpan(message.PayloadOffset, (int)message.PayloadLength);
+                var payload = bytes.AsSpan(message.PayloadOffset, message.PayloadLength);
                 Motion = BitConverter.ToDouble(payload[..8]) != 0;
                 _recorder.Note($"motion simulation: {Motion}");
                 break;
             case DispatchKind.SimObjectData when message.RequestId == _titleRequest:
-                var titleBytes = bytes.AsSpan(message.PayloadOffset, (int)message.PayloadLength);
+                var titleBytes = bytes.AsSpan(message.PayloadOffset, message.PayloadLength);
                 // The title is cut at the first zero byte. If there is none, the whole field is
                 // used.
                 var terminator = titleBytes.IndexOf((byte)0);
@@ -1017,23 +1016,23 @@ public sealed class SimConnection : IDisposable
             // The pattern only matches a real unit. Other client data falls through to the PMDG
             // broadcast case below.
             case DispatchKind.ClientData when CduUnitFor(message.RequestId) is var unit and >= 0:
-                var screenBytes = bytes.AsSpan(message.PayloadOffset, (int)message.PayloadLength);
+                var screenBytes = bytes.AsSpan(message.PayloadOffset, message.PayloadLength);
                 _recorder.Write($"cdu{unit}", screenBytes);
                 _onCduScreen(unit, CduScreenDecoder.Decode(screenBytes));
                 break;
             case DispatchKind.SimObjectData when message.RequestId == _aircraftRequest:
-                var sim = bytes.AsSpan(message.PayloadOffset, (int)message.PayloadLength);
+                var sim = bytes.AsSpan(message.PayloadOffset, message.PayloadLength);
                 _recorder.Write("simvars", sim);
                 _onAircraftState(AircraftStateDecoder.Decode(sim));
                 break;
             case DispatchKind.ClientData when message.RequestId == _pmdgRequest:
-                var data = bytes.AsSpan(message.PayloadOffset, (int)message.PayloadLength);
+                var data = bytes.AsSpan(message.PayloadOffset, message.PayloadLength);
                 _recorder.Write("pmdg", data);
                 _onPmdgData(PmdgDataDecoder.Decode(data));
                 break;
             case DispatchKind.SimObjectData when message.RequestId == _boeing737Request
                                             || message.RequestId == _boeing737OnceRequest:
-                var boeing = bytes.AsSpan(message.PayloadOffset, (int)message.PayloadLength);
+                var boeing = bytes.AsSpan(message.PayloadOffset, message.PayloadLength);
                 // A block of the wrong size is never decoded. It is noted once per connection,
                 // because Disconnect resets the flag.
                 if (boeing.Length != Boeing737SimVars.PayloadSize)
@@ -1052,7 +1051,7 @@ public sealed class SimConnection : IDisposable
                 break;
             case DispatchKind.EnumerateInputEvents when message.RequestId == _inputEventsRequest:
                 // An enumeration arrives as pages; the last one says so.
-                if (InputEventList.Parse(bytes.AsSpan(message.PayloadOffset, (int)message.PayloadLength)) is not { } page)
+                if (InputEventList.Parse(bytes.AsSpan(message.PayloadOffset, message.PayloadLength)) is not { } page)
                 {
                     _recorder.Note("input events: a page that did not hold its entries");
                     break;
