@@ -1,3 +1,5 @@
+using Obritec.Core;
+
 namespace Obritec.SimConnect;
 
 public static class ObritecSimConnect
@@ -5,5 +7,5 @@ public static class ObritecSimConnect
     /// <summary>
     /// Version string for the frame schema this adapter produces; consumers compare against it.
     /// </summary>
-    public const string FrameSchemaVersion = "obritec.frame/0.2";
+    public const string FrameSchemaVersion = ObritecCore.FrameSchemaVersion;
 }

@@ -27,10 +27,10 @@ public static class FmaDecoder
     private const double TooFar = 0.2;
 
     /// <summary>Decode the engaged row.</summary>
-    public static Fma Read(Raster panel) => Decode(FmaStrip.Cut(panel), from: 7, rows: 30, FmaWords.Autothrottle, FmaWords.Roll, FmaWords.Pitch);
+    public static Fma Read(Raster panel) => Decode(FmaStrip.Cut(panel), from: FmaStrip.ActiveFrom, rows: FmaStrip.ActiveRows, FmaWords.Autothrottle, FmaWords.Roll, FmaWords.Pitch);
 
     /// <summary>Decode the armed row.</summary>
-    public static Fma ReadArmed(Raster panel) => Decode(FmaStrip.CutArmed(panel), from: 1, rows: 22, FmaWords.Autothrottle, FmaWords.RollArmed, FmaWords.PitchArmed);
+    public static Fma ReadArmed(Raster panel) => Decode(FmaStrip.CutArmed(panel), from: FmaStrip.ArmedFrom, rows: FmaStrip.ArmedRows, FmaWords.Autothrottle, FmaWords.RollArmed, FmaWords.PitchArmed);
 
     private static Fma Decode(Raster strip, int from, int rows, string[] autothrottle, string[] roll, string[] pitch)
     {
@@ -52,8 +52,9 @@ public static class FmaDecoder
     {
         // The strip is 0.6 of the panel wide, so dividing the box boundaries by it gives shares of
         // the strip; a 600-pixel strip splits at 0, 217, 401 and 600.
-        double word = 0.6;
-        return [0, (int)Math.Round(0.21699999999999997 / word * width), (int)Math.Round(0.401 / word * width), width];
+        double strip = FmaStrip.Right - FmaStrip.Left;
+        return [0, (int)Math.Round((FmaWords.AutothrottleEdge - FmaStrip.Left) / strip * width),
+            (int)Math.Round((FmaWords.RollEdge - FmaStrip.Left) / strip * width), width];
     }
 
     private static int[,] Brightness(Raster strip, int from, int rows)

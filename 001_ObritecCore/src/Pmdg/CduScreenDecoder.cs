@@ -14,7 +14,7 @@ namespace Obritec.Core.Pmdg;
 /// </summary>
 public static class CduScreenDecoder
 {
-    private const int PayloadLength = 1009;
+    private const int PayloadLength = PmdgSdkConstants.CduScreenStructSize;
 
     public static CduScreenModel Decode(ReadOnlySpan<byte> payload)
     {
@@ -47,16 +47,16 @@ public static class CduScreenDecoder
                 for (var col = 0; col < CduScreenModel.Columns; col++)
                 {
                     // Cells run column by column: one column is 14 rows of 3 bytes.
-                    var offset = (col * 14 + row) * 3;
+                    var offset = (col * CduScreenModel.Rows + row) * 3;
                     var symbol = cells[offset];
                     // The colour byte at offset + 1 is not carried into the model.
                     var flags  = cells[offset + 2];
 
                     glyphs[col] = MapSymbol(symbol);
                     // Flag bit 0: small font.
-                    smallFont[row][col]   = (flags & 0x01) != 0;
+                    smallFont[row][col]   = (flags & PmdgSdkConstants.CduFlagSmallFont) != 0;
                     // Flag bit 1: reverse video.
-                    reverseVideo[row][col] = (flags & 0x02) != 0;
+                    reverseVideo[row][col] = (flags & PmdgSdkConstants.CduFlagReverse) != 0;
                 }
 
                 rowText[row] = new string(glyphs);

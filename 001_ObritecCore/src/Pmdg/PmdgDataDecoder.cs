@@ -15,9 +15,9 @@ public static class PmdgDataDecoder
     {
         // The length must match the struct layout exactly; both shorter and longer spans are
         // rejected.
-        if (payload.Length != 684)
+        if (payload.Length != PmdgSdkConstants.DataStructSize)
         {
-            throw new ArgumentException($"PMDG data payload must be exactly {684} bytes, got {payload.Length}", nameof(payload));
+            throw new ArgumentException($"PMDG data payload must be exactly {PmdgSdkConstants.DataStructSize} bytes, got {payload.Length}", nameof(payload));
         }
         // Reads the bytes as they lie, with no endianness conversion, so field order and packing
         // must match the add-on's layout.

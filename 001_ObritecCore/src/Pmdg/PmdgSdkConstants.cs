@@ -16,14 +16,10 @@ public static class PmdgSdkConstants
     public const string ControlAreaName = "PMDG_777X_Control";
     public const string Cdu0AreaName = "PMDG_777X_CDU_0";
     public const string Cdu1AreaName = "PMDG_777X_CDU_1";
-    /// <summary>
-    /// Cdu0AreaName through Cdu2AreaName repeat the entries of CduAreaNames, so a change to one set
-    /// must be made in the other.
-    /// </summary>
     public const string Cdu2AreaName = "PMDG_777X_CDU_2";
 
     /// <summary>One shared-memory area per CDU keyboard, named <c>PMDG_777X_CDU_N</c>.</summary>
-    public static readonly IReadOnlyList<string> CduAreaNames = ["PMDG_777X_CDU_0", "PMDG_777X_CDU_1", "PMDG_777X_CDU_2"];
+    public static readonly IReadOnlyList<string> CduAreaNames = [Cdu0AreaName, Cdu1AreaName, Cdu2AreaName];
 
     // Key ids are unit-prefixed on the wire: CDU n's key k is event ThirdPartyEventIdMin + k + the
     // unit's offset — only the family base is shared.
