@@ -987,7 +987,7 @@ public sealed class SimConnection : IDisposable
             case DispatchKind.Event when _maskedAxes.TryGetValue(message.EventId, out var heardAxis):
                 lock (_facility)
                 {
-                    var (seen, last) = _axisTraffic.GetValueOrDefault(heardAxis);
+                    var (seen, _) = _axisTraffic.GetValueOrDefault(heardAxis);
                     _axisTraffic[heardAxis] = (seen + 1, (int)message.EventData);
                 }
                 break;

@@ -66,7 +66,7 @@ public static class FmaDecoder
         for (int row = 0; row < rows; row++)
             for (int x = 0; x < strip.Width; x++)
             {
-                (byte r, byte g, byte b) = strip.At(x, from + row);
+                (byte b, byte g, byte r) = strip.At(x, from + row);
                 // Taking the brightest channel lets coloured text count as much as white text of
                 // the same intensity.
                 lit[row, x] = Math.Max(r, Math.Max(g, b));
@@ -222,7 +222,7 @@ public static class FmaDecoder
             double score = wrong / (double)(letters * FmaGlyphs.CellWidth * FmaGlyphs.CellHeight);
 
             // The strict less-than keeps the earlier vocabulary word on a tie.
-            if (best is not (_, var best_score) || score < best_score)
+            if (best is not (_, var bestScore) || score < bestScore)
                 best = (word, score);
         }
 

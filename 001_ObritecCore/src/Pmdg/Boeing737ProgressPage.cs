@@ -3,13 +3,13 @@ using System.Globalization;
 namespace Obritec.Core.Pmdg;
 
 /// <summary>
-/// 737 PROGRESS page reader (Galdenex design §5.5): row 4 carries the next waypoint, rows 7 and 8
+/// 737 PROGRESS page reader: row 4 carries the next waypoint, rows 7 and 8
 /// the destination label and data. Pure geometry, same contract as
 /// <see cref="DescentPage"/>.
 /// </summary>
 public static class Boeing737ProgressPage
 {
-    /// <summary>Verified on the 737 PROGRESS layout (design §5.5).</summary>
+    /// <summary>Verified on the 737 PROGRESS layout.</summary>
     private const int ToRow = 4, DestLabelRow = 7, DestRow = 8;
 
     /// <summary>True when the decoded screen is a 737 PROGRESS page.</summary>

@@ -4,7 +4,7 @@ namespace Obritec.Core.Pmdg;
 
 /// <summary>
 /// Decodes a PMDG CDU screen payload (1009 B) into the renderable
-/// <see cref="CduScreenModel"/> (design §5.5). Stateless: the payload is the whole screen.
+/// <see cref="CduScreenModel"/>. Stateless: the payload is the whole screen.
 ///
 /// Per-glyph layout: 14×24 cells of three bytes each, stored column by column, followed by the
 /// <c>Powered</c> byte (see <see cref="PmdgCduScreen"/>):

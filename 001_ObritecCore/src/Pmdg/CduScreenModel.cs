@@ -1,7 +1,7 @@
 namespace Obritec.Core.Pmdg;
 
 /// <summary>
-/// A renderable, already-decoded snapshot of one CDU screen (design §5.5): the 14×24 character
+/// A renderable, already-decoded snapshot of one CDU screen: the 14×24 character
 /// grid the add-on streams as 1008 bytes of per-glyph <c>(byte symbol, byte color, byte flags)</c>
 /// cells plus a trailing <c>Powered</c> byte — see
 /// <see cref="Pmdg.PmdgCduScreen"/> for the wire format.

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace Obritec.Core.Pmdg;
 
 /// <summary>
-/// 777 "DESCENT" CDU page reading (Galdenex design §5.5, §5.8): the SPD TRANS row — the
+/// 777 "DESCENT" CDU page reading: the SPD TRANS row — the
 /// FMC's descent-speed / transition-altitude plan.
 /// </summary>
 public static class DescentPage

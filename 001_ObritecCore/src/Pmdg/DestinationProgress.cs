@@ -6,7 +6,7 @@ namespace Obritec.Core.Pmdg;
 public readonly record struct DestinationEta(int DistanceNm, int EtaZuluS);
 
 /// <summary>
-/// Whole-NM distance readout off the CDU's PROGRESS page DEST row (Galdenex design §5.5).
+/// Whole-NM distance readout off the CDU's PROGRESS page DEST row.
 /// </summary>
 public static class DestinationProgress
 {

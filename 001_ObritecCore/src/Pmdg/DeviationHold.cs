@@ -1,7 +1,7 @@
 namespace Obritec.Core.Pmdg;
 
 /// <summary>
-/// Holds the last deviation reading and when it was taken (Galdenex design §5.5).
+/// Holds the last deviation reading and when it was taken.
 /// </summary>
 public sealed class DeviationHold
 {

@@ -21,7 +21,7 @@ public static class RnpProgressPage
     /// The next waypoint, or <c>null</c> when the screen is off, is not the RNP PROGRESS page, or
     /// shows no waypoint. The distance is in nautical miles, <c>null</c> when the row shows none.
     /// </summary>
-    public static CduLeg NextWaypoint(CduScreenModel screen)
+    public static CduLeg? NextWaypoint(CduScreenModel? screen)
     {
         // Checking for null first keeps Powered and RowText from being read on a missing screen.
         if (screen is null || !screen.Powered || !Shows(screen))
@@ -39,11 +39,11 @@ public static class RnpProgressPage
 
         // The constraints come from the waypoint row; the distance from the leg row.
 
-        (int? alt, double? speed, bool pass, int? speedLabel, string path, int? vertical, bool belowAlt) =
+        (int? speed, double? mach, bool speedIsPrediction, int? altitude, string? qualifier, int? altitude2, bool altitudeIsPrediction) =
             LegsPageParser.ParseConstraint(screen, WaypointRow);
         // The distance comes from LegRow while the constraints come from WaypointRow; swapping the
         // rows would pair one waypoint's constraints with another leg's distance.
-        return new CduLeg(name, null, Distance(screen.RowText(LegRow)), alt, speed, speedLabel, path, vertical, pass, belowAlt, null, false);
+        return new CduLeg(name, null, Distance(screen.RowText(LegRow)), speed, mach, altitude, qualifier, altitude2, speedIsPrediction, altitudeIsPrediction, null, false);
     }
 
     private static double? Distance(string row)

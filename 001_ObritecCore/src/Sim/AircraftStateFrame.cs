@@ -43,10 +43,10 @@ public readonly record struct AircraftStateFrame(
     double StaticAirTempC,
     double TotalAirTempC,
     double MagVarDeg,
-    // Flight-control surface telemetry (appended in §4.12.12). Elevator
+    // Flight-control surface telemetry, appended. Elevator
     // is the primary actuator path; column-with-ap separates the two.
-    // All normalized [-1..1] from 0; custom tail values preserved per
-    // §4.12.12.2 verdict-4 #10. Surface-deflection rows are radians
+    // All normalized [-1..1] from 0; custom tail values preserved.
+    // Surface-deflection rows are radians
     // (raw `<FlightModel>` ELEVATOR DEFLECTION etc.), left as-is.
     double ElevatorInput,
     double ColumnWithAp,
@@ -57,7 +57,7 @@ public readonly record struct AircraftStateFrame(
     double AileronDeflectionRad,
     double RudderInput,
     double RudderDeflectionRad,
-    // Engine + NAV1 (appended in §4.12.13). Linear LEVER POSITION
+    // Engine levers, appended. Linear LEVER POSITION
     // 0..100 %, separate from N1 RPM (the engine's response to lever
     // input). ENGINE_TYPE captured in PlaneMetadata since it's
     // per-aircraft constant.

@@ -60,7 +60,7 @@ public static class Boeing737Commands
             "arm" => new[] { ("SPOILERS_SET", 0u), ("SPOILERS_ARM_SET", 1u) },
             // HALF.
             "50" => new[] { ("SPOILERS_SET", 8192u) },
-            _ => (IReadOnlyList<(string, uint)>?)null,
+            _ => null,
         };
 
     /// <summary>

@@ -21,24 +21,20 @@ public static class Boeing737Reader
     public static McpState Mcp(Boeing737Frame b)
     {
         // The open window's own unit.
-        double k =
+        double window =
             b.SpeedWindowInMach ? b.SpeedWindowMach
                                 : b.SpeedWindowKt;
-        // Each field keeps its own sample value; only the speed window falls back when closed.
-        bool ap = b.AutopilotOn;
-        bool at = b.AutothrottleArmed;
-        bool apps = b.ApproachArmed;
         // A closed speed window yields no speed, and the panel is told to blank it.
         double? spd = b.SpeedWindowOpen
-            ? k
-            : (double?)null;
-        // Heading and altitude round to whole units, so 271.5 becomes 272 under banker's-free
-        // rounding only if away-from-zero; Math.Round defaults to to-even, so 270.5 gives 270.
-        int gate = (int)Math.Round(b.HeadingWindowDeg);
+            ? window
+            : null;
+        // Heading and altitude round to whole units, halves to even: 270.5 gives 270 and 271.5
+        // gives 272.
+        int heading = (int)Math.Round(b.HeadingWindowDeg);
         int alt = (int)Math.Round(b.AltitudeWindowFt);
-        int? vert = b.VerticalSpeedWindowOpen
+        int? verticalSpeed = b.VerticalSpeedWindowOpen
             ? (int)Math.Round(b.VerticalSpeedWindowFpm)
-            : (int?)null;
+            : null;
         // Armed and active modes both light a lamp; the fourth lamp is always off.
         var lamps = new McpLamps(
             b.LnavActive || b.LnavArmed,
@@ -48,10 +44,11 @@ public static class Boeing737Reader
             b.VsActive,
             b.AltHoldActive,
             b.LocActive || b.LocArmed);
+        // Each field keeps its own sample value; only the speed window falls back when closed.
         return new McpState(
-            ap, at, apps,
-            spd, gate, alt,
-            vert, k,
+            b.AutopilotOn, b.AutothrottleArmed, b.ApproachArmed,
+            spd, heading, alt,
+            verticalSpeed, window,
             // Blank speed window while it is closed.
             !b.SpeedWindowOpen, lamps);
     }
@@ -70,22 +67,22 @@ public static class Boeing737Reader
             b.AtN1Active ? "N1" : "ARM";
         // Heading select lights from either the aircraft's own flag or the simulator's heading
         // lock.
-        bool lat = b.HeadingSelectActive || b.SimHeadingLock;
+        bool headingSelect = b.HeadingSelectActive || b.SimHeadingLock;
         // LNAV counts as engaged while armed only when the simulator is actually tracking nav or
         // approach and no localizer or heading select holds lateral.
-        bool lateral = b.LnavActive
-            || (b.LnavArmed && !b.LocActive && (b.SimNavLock || (b.SimApproachHold && !lat)));
+        bool lnavEngaged = b.LnavActive
+            || (b.LnavArmed && !b.LocActive && (b.SimNavLock || (b.SimApproachHold && !headingSelect)));
         // Localizer shows as engaged once approach is armed under autopilot, unless any other
         // lateral mode already owns the row.
         bool loc = b.LocActive
-            || (b.ApproachArmed && b.AutopilotOn && !b.SimApproachHold && !lat
-                && !lateral);
+            || (b.ApproachArmed && b.AutopilotOn && !b.SimApproachHold && !headingSelect
+                && !lnavEngaged);
         // Row priority: localizer, then heading select, then LNAV.
-        string? row1 = loc ? "VOR/LOC" : lat ? "HDG SEL" : lateral ? "LNAV" : null;
+        string? roll = loc ? "VOR/LOC" : headingSelect ? "HDG SEL" : lnavEngaged ? "LNAV" : null;
 
         // Only VNAV state 2 counts as engaged; path mode 2 selects VNAV PTH.
         bool vnavEngaged = b.VnavState == 2;
-        string? row2 =
+        string? pitch =
             b.TogaActive ? "TO/GA" :
             vnavEngaged ? (b.VnavPathMode == 2 ? "VNAV PTH" :
                            b.SimAltitudeLock ? "VNAV ALT" : "VNAV SPD") :
@@ -96,18 +93,18 @@ public static class Boeing737Reader
 
         // Armed modes appear only while they are not already shown as engaged.
         bool armedLoc = (b.LocArmed || b.ApproachArmed) && !loc;
-        bool armedLnav = b.LnavArmed && !lateral;
-        string? armed1 = armedLoc
+        bool armedLnav = b.LnavArmed && !lnavEngaged;
+        string? armedRoll = armedLoc
             ? (armedLnav ? "LNAV VOR/LOC" : "VOR/LOC")
             : armedLnav ? "LNAV" : null;
 
         // With approach armed, G/S goes in the armed row unless glideslope is already engaged.
-        string? armed2 = b.ApproachArmed && row2 != "G/S" ? "G/S" :
-                         b.VnavArmed && !vnavEngaged ? "VNAV" : null;
+        string? armedPitch = b.ApproachArmed && pitch != "G/S" ? "G/S" :
+                             b.VnavArmed && !vnavEngaged ? "VNAV" : null;
 
         return (
-            new Fma(thrust, row1, row2),
-            new Fma(null, armed1, armed2));
+            new Fma(thrust, roll, pitch),
+            new Fma(null, armedRoll, armedPitch));
     }
 
     /// <summary>

@@ -53,8 +53,9 @@ public readonly record struct DispatchMessage(
                     : null,
             DispatchKind.FacilityDataEnd => new DispatchMessage(type, ReadUInt32(message, 12), 0, 0, 0, 0, 0, 0),
             DispatchKind.EnumerateInputEvents =>
-                message.Length >= 28
-                    ? new DispatchMessage(type, ReadUInt32(message, 12), 0, 0, 0, 0, 16, message.Length - 16)
+                message.Length >= InputEventList.PayloadOffset + InputEventList.HeaderSize
+                    ? new DispatchMessage(type, ReadUInt32(message, 12), 0, 0, 0, 0, InputEventList.PayloadOffset,
+                        message.Length - InputEventList.PayloadOffset)
                     : null,
             DispatchKind.SimObjectData or DispatchKind.ClientData =>
                 message.Length > DataPayloadOffset
