@@ -605,16 +605,16 @@ public sealed class SimConnection : IDisposable
         // Each result is ANDed into ok, not returned on first failure, so every refused call is
         // still made and noted. Any single failure fails the connection.
         var ok = true;
-        var group = NextId();
+        var aircraftDefinition = NextId();
         foreach (var (name, unit) in AircraftSimVars.Set)
         {
             ok &= Call(name, Native.SimConnect_AddToDataDefinition(
-                _handle, group, name, unit, Native.DataTypeFloat64, 0.0f, Native.SimConnectUnused));
+                _handle, aircraftDefinition, name, unit, Native.DataTypeFloat64, 0.0f, Native.SimConnectUnused));
         }
         _aircraftRequest = NextId();
         ok &= Call("request aircraft state",
             Native.SimConnect_RequestDataOnSimObject(
-                _handle, _aircraftRequest, group, Native.ObjectIdUser, Native.PeriodSimFrame, 0, 0, 0, 0));
+                _handle, _aircraftRequest, aircraftDefinition, Native.ObjectIdUser, Native.PeriodSimFrame, 0, 0, 0, 0));
 
         _boeing737Definition = NextId();
         foreach (var (name, unit) in Boeing737SimVars.Set)
@@ -676,25 +676,25 @@ public sealed class SimConnection : IDisposable
         _frameEvent = NextId();
         ok &= Call("subscribe frame", Native.SimConnect_SubscribeToSystemEvent(_handle, _frameEvent, "Frame"));
 
-        var motionGroup = NextId();
+        var motionDefinition = NextId();
         _motionRequest = NextId();
         // Motion and title are not folded into ok. If either is missing, the rest of the
         // connection still stands.
-        if (Call("define motion", Native.SimConnect_AddToDataDefinition(_handle, motionGroup,
+        if (Call("define motion", Native.SimConnect_AddToDataDefinition(_handle, motionDefinition,
             "MOTION SIMULATION", "Bool", Native.DataTypeFloat64, 0.0f, Native.SimConnectUnused)))
         {
             Call("request motion", Native.SimConnect_RequestDataOnSimObject(_handle, _motionRequest,
-                motionGroup, Native.ObjectIdUser, Native.PeriodSimFrame, Native.DataRequestFlagChanged, 0, 0, 0));
+                motionDefinition, Native.ObjectIdUser, Native.PeriodSimFrame, Native.DataRequestFlagChanged, 0, 0, 0));
         }
 
         _inputEventsRequest = NextId();
-        var titleGroup = NextId();
+        var titleDefinition = NextId();
         _titleRequest = NextId();
-        if (Call("define title", Native.SimConnect_AddToDataDefinition(_handle, titleGroup,
+        if (Call("define title", Native.SimConnect_AddToDataDefinition(_handle, titleDefinition,
             "TITLE", null, Native.DataTypeString256, 0.0f, Native.SimConnectUnused)))
         {
             Call("request title", Native.SimConnect_RequestDataOnSimObject(_handle, _titleRequest,
-                titleGroup, Native.ObjectIdUser, Native.PeriodSimFrame, Native.DataRequestFlagChanged, 0, 0, 0));
+                titleDefinition, Native.ObjectIdUser, Native.PeriodSimFrame, Native.DataRequestFlagChanged, 0, 0, 0));
         }
 
         // The index of each area is the CDU unit number. CduUnitFor maps a request id back to it
